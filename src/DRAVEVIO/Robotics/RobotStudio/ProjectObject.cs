@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml;
 
-using DRAVEVIO.Robotics.Math;
 
 using RobotStudio.API;
 using RobotStudio.API.Core;

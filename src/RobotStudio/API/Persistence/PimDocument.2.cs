@@ -3,7 +3,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Collections.Concurrent;
-using DRAVEVIO.Robotics.Math;
 using DRAVEVIO.Robotics.RobotStudio;
 
 namespace RobotStudio.API.Persistence

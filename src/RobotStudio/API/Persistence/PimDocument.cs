@@ -681,7 +681,7 @@ namespace RobotStudio.API.Persistence
 			//ReferenceType
 			if( pimTypeInfo != null )
 			{
-				if( pimTypeInfo.Class == PimTypeInfo.TypeClass.Reference )
+				if( pimTypeInfo.Class == PimTypeInfo.TypeClass.ProjectObject )
 				{
 					int id = Int32.Parse( elem.Attribute( "ID" ).Value );
 
@@ -1967,7 +1967,7 @@ namespace RobotStudio.API.Persistence
 			{
 				wr.WriteAttributeString( "Value", value != null ? (String)value : "" );
 			}
-			else if( info != null && info.Class == PimTypeInfo.TypeClass.Reference )
+			else if( info != null && info.Class == PimTypeInfo.TypeClass.ProjectObject )
 			{
 				var obj = (ProjectObject)value;
 				// A reference inside this project is written with DocID "-1", which the loader
