@@ -34,7 +34,7 @@ namespace DRAVEVIO.Robotics.RobotStudio
     /// The list of a <see cref="ProjectObject"/>. Changes notify the owner and take part in undo;
     /// a parenting list makes the owner the parent of the objects it holds.
     /// </summary>
-    public class CmList<T> : IList<T>, IUndoableObject, IOwnedCollection
+    public class CmList<T> : ICollection<T>, IUndoableObject, IOwnedCollection
     {
         private readonly ProjectObject _owner;
         private readonly bool _parentItems;
@@ -66,11 +66,6 @@ namespace DRAVEVIO.Robotics.RobotStudio
         public T this[int index]
         {
             get { return _list[index]; }
-            set
-            {
-                RemoveAt(index);
-                Insert(index, value);
-            }
         }
 
         public int Count
@@ -99,20 +94,13 @@ namespace DRAVEVIO.Robotics.RobotStudio
 
         public bool Remove(T item)
         {
-            int index = _list.IndexOf(item);
-            if (index < 0)
+            if (!_list.Contains(item))
                 return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        public void RemoveAt(int index)
-        {
             Backup();
-            T item = _list[index];
-            _list.RemoveAt(index);
+            _list.Remove(item);
             Unparent(item);
             _owner.NotifyChange();
+            return true;
         }
 
         public void Clear()
