@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml;
 
-
 using RobotStudio.API;
 using RobotStudio.API.Core;
 using RobotStudio.API.Internal;
