@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using RobotStudio.API.Core;
 
@@ -133,8 +132,8 @@ namespace DRAVEVIO.Robotics.RobotStudio
             target.Push(step);
             // Objects restored here are backed up again by their next change.
             DeltaStateNum++;
-            foreach (IUndoableObject obj in step.Select(b => b.Object).Distinct())
-                obj.OnUndoRedo();
+            foreach (UndoableObjectBackup backup in step)
+                backup.Object.OnUndoRedo();
         }
     }
 }
