@@ -123,10 +123,15 @@ namespace RobotStudio.API.Tests
             var ex = new InvalidOperationException("Bad state");
             ex.Data["Station"] = "Cell 4";
             ApplicationLogger.LogException(ex, true);
+            for (int i = 0; i < 200; i++)
+                UsageLogger.Log("Step", i.ToString(CultureInfo.InvariantCulture));
             RobotStudioAPI.Shutdown();
 
             string[] lines = writer.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             Assert.Equal("RobotStudioUsage|V1", lines[0]);
+            Assert.Single(lines, l => l == "----HEADER BEGIN----");
+            for (int i = 0; i < 200; i++)
+                Assert.Contains(lines, l => l.EndsWith("|Step|" + i.ToString(CultureInfo.InvariantCulture)));
             Assert.Contains(lines, l => l.EndsWith("|Command|Save"));
             Assert.Contains(lines, l => l.EndsWith("|Error|Disk full"));
             Assert.Contains(lines, l => l.Contains("|Exception|") && l.EndsWith("|System.InvalidOperationException|UserVisible"));

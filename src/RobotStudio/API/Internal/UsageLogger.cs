@@ -28,7 +28,6 @@ namespace RobotStudio.API.Internal
       _logWriter = writer;
       _pendingLogItems = new BlockingCollection<string>();
 
-      InitializeLog();
       StartLoggerThread();
     }
 
@@ -108,14 +107,9 @@ namespace RobotStudio.API.Internal
 
       foreach (string item in _pendingLogItems.GetConsumingEnumerable())
       {
-        // Shutdown enqueues null as a stop marker, so the loop ends even while items are still
-        // queued.
+        // Shutdown enqueues null as a stop marker, so the loop ends at the marker, after the items
+        // queued before it.
         if (item == null)
-          break;
-
-        // After CompleteAdding any remaining items are dropped and only the stats footer is
-        // written.
-        if (_pendingLogItems.IsAddingCompleted)
           break;
 
         _logWriter.WriteLine(item);
