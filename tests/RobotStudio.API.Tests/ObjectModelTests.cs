@@ -83,13 +83,15 @@ namespace RobotStudio.API.Tests
         {
             string file = PathOf("cell.rsstn");
             SaveCell(file).Close();
-            Project loaded = Load(file).RootObject;
             MainThread.Drain();
             var changes = new List<Tuple<ProjectObject, ProjectObjectChangeType>>();
             ProjectObjectChangedEventHandler handler = (s, e) => changes.Add(Tuple.Create(e.ChangedObject, e.ChangeType));
             ProjectObject.ProjectObjectChanged += handler;
+            Project loaded = Load(file).RootObject;
             try
             {
+                MainThread.Drain();
+                Assert.Empty(changes);
                 ProjectDocument layout = loaded.Documents["Layout"];
                 layout.Name = "Floor";
                 layout.Name = "Floor plan";
@@ -102,21 +104,42 @@ namespace RobotStudio.API.Tests
                 new ProjectDocument().Name = "New objects are not reported";
                 MainThread.Drain();
                 Assert.Empty(changes);
+
+                ProjectDocument program = loaded.Documents["Program"];
+                ProjectObject.ProjectObjectChanged += Throw;
+                layout.Name = "Hall";
+                program.Name = "Main";
+                MainThread.Drain();
+                ProjectObject.ProjectObjectChanged -= Throw;
+                changes.Clear();
+                program.Name = "Routine";
+                MainThread.Drain();
+                Assert.Contains(Tuple.Create((ProjectObject)program, ProjectObjectChangeType.Name), changes);
             }
             finally
             {
+                ProjectObject.ProjectObjectChanged -= Throw;
                 ProjectObject.ProjectObjectChanged -= handler;
                 loaded.Close();
             }
+        }
+
+        private static void Throw(object sender, ProjectObjectChangedEventArgs e)
+        {
+            if (e.ChangedObject.Name == "Hall")
+                throw new InvalidOperationException("Handler failed");
         }
 
         [Fact]
         public void UndoAndRedoRenameAndRemoval()
         {
             string file = PathOf("cell.rsstn");
-            SaveCell(file).Close();
-            Project loaded = Load(file).RootObject;
+            SaveCell(file, "Library").Close();
+            UndoManager.Clear();
+            Project loaded = Load(file, "Library").RootObject;
             ProjectDocument layout = loaded.Documents["Layout"];
+            UndoManager.Undo();
+            Assert.Equal(new[] { "Layout", "Program" }, loaded.Children.Select(d => d.Name));
 
             layout.Name = "Floor";
             UndoManager.EndStep();

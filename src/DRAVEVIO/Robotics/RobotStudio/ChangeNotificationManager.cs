@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 
 namespace DRAVEVIO.Robotics.RobotStudio
 {
@@ -63,7 +64,17 @@ namespace DRAVEVIO.Robotics.RobotStudio
                     if ((flags & (1u << bit)) == 0)
                         continue;
                     foreach (var callback in subscribers)
-                        callback(obj, (ProjectObjectChangeType)bit);
+                    {
+                        // A throwing subscriber is logged, and the other changes are still delivered.
+                        try
+                        {
+                            callback(obj, (ProjectObjectChangeType)bit);
+                        }
+                        catch (Exception ex)
+                        {
+                            ApplicationLogger.LogException(ex);
+                        }
+                    }
                 }
             }
         }

@@ -674,7 +674,7 @@ namespace DRAVEVIO.Robotics.RobotStudio
                 // After loading, only the parent link is present, so the child is re-added to its
                 // parent's list here. The project is taken from the root ancestor and is null if
                 // that root is not a Project.
-                _internalParent.InternalChildren.Add(this);
+                _internalParent.InternalChildren.InternalList.Add(this);
                 ProjectObject pj = _internalParent;
                 while(pj._internalParent != null)                     
                     pj = pj._internalParent;
