@@ -61,10 +61,17 @@ namespace DRAVEVIO.Robotics.RobotStudio
     /// <summary>Options of the application, read from its configuration's appSettings.</summary>
     public static class Options
     {
-        /// <summary>Gets the user interface language (appSetting "Language"), else the current UI culture's name.</summary>
+        /// <summary>
+        /// Gets the user interface language (appSetting "Language"), else the current UI culture's name,
+        /// else "en" where that culture has no name.
+        /// </summary>
         public static string Language
         {
-            get { return System.Configuration.ConfigurationManager.AppSettings["Language"] ?? System.Globalization.CultureInfo.CurrentUICulture.Name; }
+            get
+            {
+                string uiCulture = System.Globalization.CultureInfo.CurrentUICulture.Name;
+                return System.Configuration.ConfigurationManager.AppSettings["Language"] ?? (uiCulture.Length != 0 ? uiCulture : "en");
+            }
         }
 
         /// <summary>Gets the value of the appSetting "section.name", or null.</summary>
