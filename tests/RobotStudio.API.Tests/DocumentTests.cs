@@ -85,6 +85,8 @@ namespace RobotStudio.API.Tests
             Assert.Equal(Path.Combine("lib", "tools.rslib"), (string)docRef.Attribute("RelativeLocation"));
 
             Project loaded = Load(file).RootObject;
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             var tool = (ProjectDocument)loaded.Attributes["Tool"];
             Assert.Equal("Program", tool.Name);
             Assert.Equal("Cell", tool.ContainingProject.Name);

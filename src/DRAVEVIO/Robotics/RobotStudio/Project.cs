@@ -55,6 +55,9 @@ namespace DRAVEVIO.Robotics.RobotStudio
             get { return _documentInfo; }
         }
 
+        /// <summary>Keeps the project's document alive: PimDocumentManager holds open documents by weak reference.</summary>
+        internal PimDocument OpenDocument;
+
         /// <summary>Gets the open document whose root object is this project, or null.</summary>
         public PimDocument PimDocument
         {

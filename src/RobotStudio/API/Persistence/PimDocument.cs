@@ -41,6 +41,7 @@ namespace RobotStudio.API.Persistence
 			rootObject.PimId = 1;
 			_nextId = 2;
 			_rootObject = rootObject;
+			rootObject.OpenDocument = this;
 			_documentVersion = _currentVersion;
 			// Registering here lets LoadAsync with allowExisting find this document instead of
 			// opening the file a second time.
@@ -1198,6 +1199,7 @@ namespace RobotStudio.API.Persistence
 				return null;
 			}
 			PimDocumentManager.AddDocument( pdoc );
+			pdoc.RootObject.OpenDocument = pdoc;
 			pdoc.RootObject.IsNew = false;
 
 			return pdoc;
