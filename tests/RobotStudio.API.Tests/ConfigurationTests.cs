@@ -92,9 +92,9 @@ namespace RobotStudio.API.Tests
             Assert.Throws<ArgumentNullException>(() => APIAssert.IsNotEmpty(null));
             Assert.Throws<ArgumentException>(() => APIAssert.IsNotEmpty(""));
             APIAssert.IsNotEmpty(" ");
-            Assert.Throws<ArgumentException>(() => APIAssert.AreEqual(5, 5));
-            object same = 5;
-            APIAssert.AreEqual(same, same);
+            APIAssert.AreEqual(5, 5);
+            APIAssert.AreEqual("ab", string.Concat("a", "b"));
+            Assert.Throws<ArgumentException>(() => APIAssert.AreEqual(5, 6));
             RobotStudioAPI.Shutdown();
             Assert.Throws<InvalidOperationException>(() => APIAssert.Initialized());
             Assert.Throws<InvalidOperationException>(() => new ProjectDocument());
@@ -112,6 +112,10 @@ namespace RobotStudio.API.Tests
             gate.SetResult(true);
             first.GetAwaiter().GetResult();
             Assert.Equal(new[] { 1, 3 }, applied);
+
+            var names = new List<string>();
+            new AsyncValueUpdater<string>(v => { names.Add(v); return Task.FromResult(0); }).Set(null).GetAwaiter().GetResult();
+            Assert.Equal(new string[] { null }, names);
         }
 
         [Fact]

@@ -94,6 +94,13 @@ namespace RobotStudio.API.Tests
             tool.ContainingProject.Close();
             loaded.Close();
 
+            EditEntry(file, "PIM.xml", xml => xml.Replace(" RelativeLocation=\"" + Path.Combine("lib", "tools.rslib") + "\"", ""));
+            Project withoutRelative = Load(file).RootObject;
+            var byLocation = (ProjectDocument)withoutRelative.Attributes["Tool"];
+            Assert.Equal("Program", byLocation.Name);
+            byLocation.ContainingProject.Close();
+            withoutRelative.Close();
+
             File.Move(libFile, libFile + ".moved");
             ProjectFileEventArgs missing = null;
             EventHandler<ProjectFileEventArgs> handler = (s, e) => missing = e;
@@ -123,6 +130,12 @@ namespace RobotStudio.API.Tests
             Assert.Equal(renamed, doc.FileName);
             Assert.False(File.Exists(file));
             Assert.Same(doc, Load(renamed, allowExisting: true));
+
+            string taken = PathOf("taken.rsstn");
+            File.WriteAllText(taken, "");
+            Assert.Throws<IOException>(() => doc.Rename(taken));
+            Assert.Equal(renamed, doc.FileName);
+            Assert.False(doc.ReadOnly);
 
             Project project = doc.RootObject;
             project.Close();

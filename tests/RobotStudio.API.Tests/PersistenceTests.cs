@@ -24,6 +24,12 @@ namespace RobotStudio.API.Tests
             project.DocumentInfo.History.Add(new DocumentHistoryEntry { Time = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), User = "ann", Comments = "first" });
             var doc = new PimDocument(project, "Station");
             doc.SaveAs(file, false);
+            string copy = PathOf("copy.rsstn");
+            project.Attributes["Commissioned"] = DateTime.Today;
+            Assert.Throws<NotSupportedException>(() => doc.SaveAs(copy, false));
+            Assert.Equal(file, doc.FileName);
+            Assert.False(doc.ReadOnly);
+            using (File.Open(copy, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
             doc.Close();
 
             XElement objects = XDocument.Parse(ReadEntry(file, "PIM.xml")).Root.Element(Pim + "Objects");
@@ -85,6 +91,8 @@ namespace RobotStudio.API.Tests
             Assert.True(doc.ReadOnly);
             Assert.Throws<UnauthorizedAccessException>(() => doc.Save());
             doc.RootObject.Close();
+            Assert.Throws<IOException>(() => Load(file, "ComponentLibrary"));
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 
             EditEntry(file, "PIM.xml", xml => xml.Replace("Version=\"5\"", "Version=\"6\""));
             ProjectVersionEventArgs reported = null;
@@ -100,6 +108,24 @@ namespace RobotStudio.API.Tests
             }
             Assert.False(reported.SameFormat);
             Assert.Equal("Station", reported.DocumentType);
+        }
+
+        [Fact]
+        public void LargeVersionOneDocumentIsParsedInParallelWithEveryLengthConverted()
+        {
+            string file = PathOf("large.rsstn");
+            var project = new Project { Name = "Cell" };
+            for (int i = 0; i < 4000; i++)
+                project.Documents.Add(new Probe { Name = i.ToString(), Reach = 250 });
+            new PimDocument(project, "Station").SaveAs(file, false);
+            project.Close();
+            EditEntry(file, "PIM.xml", xml => xml.Replace("Version=\"5\"", "Version=\"1\""));
+
+            Project loaded = Load(file).RootObject;
+            Probe[] probes = loaded.Documents.Cast<Probe>().ToArray();
+            Assert.Equal(4000, probes.Length);
+            Assert.All(probes, p => Assert.Equal(0.25, p.Reach));
+            loaded.Close();
         }
 
         [Fact]
@@ -125,6 +151,13 @@ namespace RobotStudio.API.Tests
             Assert.Equal(new[] { 7.0, 8.0, 9.0 }, again.First.Array);
             Assert.Equal(new[] { 3.0 }, again.Second.Array);
             again.ContainingProject.Close();
+
+            string rejected = PathOf("rejected.rsstn");
+            var withNaN = new Project();
+            withNaN.Documents.Add(new Probe { Name = "P", Strict = new StrictSamples { Array = new[] { double.NaN } } });
+            new PimDocument(withNaN, "Station").SaveAs(rejected, false);
+            withNaN.Close();
+            Assert.Throws<InvalidDataException>(() => Load(rejected));
         }
     }
 }

@@ -123,7 +123,19 @@ namespace RobotStudio.API.Tests
         }
     }
 
-    /// <summary>A document with two streams.</summary>
+    /// <summary>Samples that refuse to load a NaN.</summary>
+    [PersistentStream("StrictSamples", ".bin")]
+    public class StrictSamples : SampleStream
+    {
+        protected override double ParseItem(byte[] buf)
+        {
+            double value = base.ParseItem(buf);
+            if (double.IsNaN(value)) throw new InvalidDataException("NaN sample");
+            return value;
+        }
+    }
+
+    /// <summary>A document with streams and a length.</summary>
     [Persistent("Probe")]
     public class Probe : ProjectDocument
     {
@@ -132,6 +144,12 @@ namespace RobotStudio.API.Tests
 
         [Persistent("Second")]
         public SampleStream Second;
+
+        [Persistent("Strict")]
+        public StrictSamples Strict;
+
+        [Persistent("Reach", Convert = PimConvert.ConvertLength)]
+        public double Reach;
 
         public Probe() { }
 

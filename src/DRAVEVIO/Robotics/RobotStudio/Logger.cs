@@ -175,7 +175,10 @@ namespace DRAVEVIO.Robotics.RobotStudio
                     dialog.Close();
             };
 
-            dialog.ShowDialog();
+            // A modal form is not disposed when it closes; disposing it releases its window handle
+            // and the text box with it.
+            using (dialog)
+                dialog.ShowDialog();
 
         }
 

@@ -105,9 +105,9 @@ namespace RobotStudio.API.Internal
         [System.Diagnostics.DebuggerHidden]
         public static void AreEqual(Object expected, Object actual, string message)
         {
-            // This compares object references because both parameters are typed Object, so equal
-            // boxed values such as two separate boxed 5s still throw.
-            if (expected != actual)
+            // Compares by value through Equals, so two separate boxed 5s, or equal strings built
+            // apart, are equal.
+            if (!Equals(expected, actual))
                 throw new ArgumentException(message);
         }
     }

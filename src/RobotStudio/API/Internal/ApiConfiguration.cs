@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Windows.Forms;
 using System.Configuration;
 using System.Reflection;
@@ -122,16 +123,20 @@ namespace RobotStudio.API.Internal
                     // We want insurance that the user has access to the folders ( from Vista).
                     DirectorySecurity ds = Directory.GetAccessControl(path);
                     // The rule is added only when this call created the folder; folders that
-                    // already exist keep their current access rules.
+                    // already exist keep their current access rules. The users group is named by
+                    // its well-known SID, whatever the Windows language, and the rule is inherited
+                    // by the files and subfolders created in the folder.
                     ds.AddAccessRule(
                         new FileSystemAccessRule(
-                        "users",
+                        new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
                         FileSystemRights.ReadData | FileSystemRights.WriteData |
                         FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes |
                         FileSystemRights.WriteExtendedAttributes | FileSystemRights.ExecuteFile |
                         FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ReadAttributes |
                         FileSystemRights.WriteAttributes | FileSystemRights.Delete |
                         FileSystemRights.ReadPermissions,
+                        InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                        PropagationFlags.None,
                         AccessControlType.Allow));
                     Directory.SetAccessControl(path, ds);
                 }

@@ -40,7 +40,7 @@ namespace RobotStudio.API.Internal
                     commitedValue = _shouldValue;
 
                     await _updateAction(_shouldValue);
-                } while (!commitedValue.Equals(_shouldValue));
+                } while (!Equals(commitedValue, _shouldValue));
             }
             finally
             {

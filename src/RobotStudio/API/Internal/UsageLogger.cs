@@ -131,8 +131,8 @@ namespace RobotStudio.API.Internal
         return;
 
       // Waits only until the thread has taken the items, not until they are written; it polls
-      // every 5 ms and has no timeout.
-      while (_pendingLogItems.Count > 0)
+      // every 5 ms and has no timeout, and stops when Shutdown has cleared the queue.
+      while (_pendingLogItems?.Count > 0)
         Thread.Sleep(5);
     }
 
@@ -258,19 +258,28 @@ namespace RobotStudio.API.Internal
 
       int coreCount = 0;
       List<string> procNames = new List<string>();
-      foreach (var cpuObj in new System.Management.ManagementObjectSearcher("Select * from Win32_Processor").Get())
-      {
-        // Core counts are summed over all processor sockets; the names are deduplicated later, so
-        // identical CPUs appear once.
-        coreCount += int.Parse(cpuObj["NumberOfCores"].ToString());
-        procNames.Add(cpuObj["Name"].ToString());
-      }
+      // Each searcher and its results are disposed once read, which releases their COM objects.
+      using (var cpuSearcher = new System.Management.ManagementObjectSearcher("Select * from Win32_Processor"))
+      using (var cpuObjs = cpuSearcher.Get())
+        foreach (var cpuObj in cpuObjs)
+        {
+          // Core counts are summed over all processor sockets; the names are deduplicated later, so
+          // identical CPUs appear once.
+          coreCount += int.Parse(cpuObj["NumberOfCores"].ToString());
+          procNames.Add(cpuObj["Name"].ToString());
+        }
 
       IPGlobalProperties ipProps = IPGlobalProperties.GetIPGlobalProperties();
 
-      var gfxObjs = new System.Management.ManagementObjectSearcher("Select * from Win32_VideoController").Get().OfType<System.Management.ManagementObject>().ToList();
+      List<System.Management.ManagementObject> gfxObjs;
+      using (var gfxSearcher = new System.Management.ManagementObjectSearcher("Select * from Win32_VideoController"))
+      using (var gfxResults = gfxSearcher.Get())
+        gfxObjs = gfxResults.OfType<System.Management.ManagementObject>().ToList();
 
-      var sysObj = new System.Management.ManagementObjectSearcher("Select * from Win32_ComputerSystem").Get().OfType<System.Management.ManagementObject>().FirstOrDefault();
+      System.Management.ManagementObject sysObj;
+      using (var sysSearcher = new System.Management.ManagementObjectSearcher("Select * from Win32_ComputerSystem"))
+      using (var sysResults = sysSearcher.Get())
+        sysObj = sysResults.OfType<System.Management.ManagementObject>().FirstOrDefault();
 
       var macAddresses = GetMACAddresses();
 
@@ -447,9 +456,13 @@ namespace RobotStudio.API.Internal
         return;
 
       // The null marker makes the logger thread stop even if it is blocked waiting for items;
-      // CompleteAdding then rejects any further Add.
-      _pendingLogItems.Add(null);
-      _pendingLogItems.CompleteAdding();
+      // CompleteAdding then rejects any further Add. Both are done under the queue lock, so an
+      // item being logged meanwhile is either queued before the marker or dropped.
+      lock (_queueLock)
+      {
+        _pendingLogItems.Add(null);
+        _pendingLogItems.CompleteAdding();
+      }
 
       // Allows 5 seconds for the footer to be written before the thread is forcibly aborted.
       if (!_loggerThread.Join(5000))
@@ -475,7 +488,7 @@ namespace RobotStudio.API.Internal
       // not wall-clock time.
       string timestamp = (DateTime.UtcNow - _startTimeUtc).ToString(null, CultureInfo.InvariantCulture);
 
-      _pendingLogItems.Add(timestamp+"|"+String.Join("|", args));
+      AddItem(timestamp+"|"+String.Join("|", args));
     }
 
     /// <summary>
@@ -492,7 +505,7 @@ namespace RobotStudio.API.Internal
 
       string timestamp = (DateTime.UtcNow - _startTimeUtc).ToString(null, CultureInfo.InvariantCulture);
 
-      _pendingLogItems.Add(timestamp+"|Error|"+String.Join("|", args));
+      AddItem(timestamp+"|Error|"+String.Join("|", args));
       // Errors are drained before returning, so they are taken from the queue even if the process
       // dies soon after.
       FlushLog();
@@ -548,8 +561,21 @@ namespace RobotStudio.API.Internal
 
       // The whole exception block is queued as one item, so lines from other threads cannot be
       // mixed into it.
-      _pendingLogItems.Add(sb.ToString());
+      AddItem(sb.ToString());
       FlushLog();
+    }
+
+    /// <summary>
+    /// Queues an item unless Shutdown has completed or cleared the queue, which it does under the
+    /// same lock.
+    /// </summary>
+    private static void AddItem(string item)
+    {
+      lock (_queueLock)
+      {
+        if (_pendingLogItems != null && !_pendingLogItems.IsAddingCompleted)
+          _pendingLogItems.Add(item);
+      }
     }
 
     private static void UploadFile(string url, string fileName)
@@ -616,6 +642,7 @@ namespace RobotStudio.API.Internal
     private static string _curLogFilePath;
 
     private static BlockingCollection<string> _pendingLogItems;
+    private static readonly object _queueLock = new object();
     private static Thread _loggerThread;
 
     /// <summary>

@@ -30,9 +30,16 @@ namespace RobotStudio.API.Persistence
 			byte[] buf = new byte[ItemSize];
 			for (int i = 0; i < count; ++i)
 			{
-                // The return value of Read is not checked; a short read leaves bytes from the
-                // previous item in buf, and buf is reused for every item.
-                stream.Read(buf, 0, ItemSize);
+                // Read may return fewer bytes than asked for, so it is called until the item's bytes
+                // are all in buf; a stream that ends first throws.
+                int read = 0;
+                while (read < ItemSize)
+                {
+                    int n = stream.Read(buf, read, ItemSize - read);
+                    if (n == 0)
+                        throw new EndOfStreamException();
+                    read += n;
+                }
 				_array[i] = ParseItem(buf);
                 // Progress is reported only every 1000 items, starting at item 0; with count 5000
                 // and a range of 0.2 to 0.6, item 1000 reports 0.28.

@@ -124,13 +124,22 @@ namespace RobotStudio.API.Persistence
             // not accept, so they give an empty string or a null image.
             summaryInfo.ReadMultiple((uint)psa.Length, psa, pva);
 
-            Title = ReadStringProperty(pva[0]);
-            Author = ReadStringProperty(pva[1]);
-            Revision = ReadStringProperty(pva[2]);
-            Comments = ReadStringProperty(pva[3]);
-            // The Type property is read from the BuildInfo entry.
-            Type = ReadStringProperty(pva[5]);
-            Preview = ReadImageProperty(pva[4]);
+            try
+            {
+                Title = ReadStringProperty(pva[0]);
+                Author = ReadStringProperty(pva[1]);
+                Revision = ReadStringProperty(pva[2]);
+                Comments = ReadStringProperty(pva[3]);
+                // The Type property is read from the BuildInfo entry.
+                Type = ReadStringProperty(pva[5]);
+                Preview = ReadImageProperty(pva[4]);
+            }
+            finally
+            {
+                // The values are copied out above; the memory that ReadMultiple allocated for
+                // them is freed here.
+                Ole32.FreePropVariantArray((uint)pva.Length, pva);
+            }
         }
 
         private Image ReadImageProperty(PROPVARIANT pv)
@@ -164,8 +173,10 @@ namespace RobotStudio.API.Persistence
             mf.yExt = pm.yExt;
             // The bit count leaves out the 16 header bytes, so a 1016-byte clip passes 1000 bytes
             // of metafile data.
+            IntPtr hdc = API.Internal.Win32.GetDC(IntPtr.Zero);
             IntPtr hEmf = SetWinMetaFileBits(cd.cbSize - sizeComputer - sizeMmm - sizeMeta,
-                pBits, API.Internal.Win32.GetDC(IntPtr.Zero), ref mf);
+                pBits, hdc, ref mf);
+            API.Internal.Win32.ReleaseDC(IntPtr.Zero, hdc);
             // The Metafile takes ownership of the handle and deletes it when the image is
             // disposed.
             return new Metafile(hEmf, true);

@@ -293,7 +293,7 @@ namespace RobotStudio.API.Persistence
 				string docType = docRef.Attribute( "DocumentType" ).Value;
 
 				string location = docRef.Attribute( "Location" ).Value;
-				string relativeLocation = docRef.Attribute( "RelativeLocation" ).Value;
+				string relativeLocation = (string)docRef.Attribute( "RelativeLocation" );
 				string guid = docRef.Attribute( "GUID" ).Value;
 				// Station references are not followed; GetRefDocId never writes them either.
 				if( docType == "Station" )
@@ -541,11 +541,12 @@ namespace RobotStudio.API.Persistence
 					FieldInfo field = propInfo.Field;
 					Type fieldType = field.FieldType;
 					// The conversion mode is set per property while it is read and restored
-					// afterwards; NoConversion is kept for nested records.
-					PimConvert oldConvert = _convert;
-					if( _convert != PimConvert.NoConversion )
+					// afterwards; NoConversion is kept for nested records. Each parsing thread has
+					// its own mode.
+					PimConvert oldConvert = _convert.Value;
+					if( _convert.Value != PimConvert.NoConversion )
 					{
-						_convert = propInfo.Convert;
+						_convert.Value = propInfo.Convert;
 					}
 					// Types are recognised by name prefix, so any list type named Cm... or List...
 					// is filled through IList, directly or through its InternalList property.
@@ -631,7 +632,7 @@ namespace RobotStudio.API.Persistence
 							ApplicationLogger.LogExceptionOnce( string.Format( "PIM: Failed to read property: {0}", propertyLocal ), e, false );
 						}
 					}
-					_convert = oldConvert;
+					_convert.Value = oldConvert;
 				}
 			}
 		}
@@ -657,7 +658,7 @@ namespace RobotStudio.API.Persistence
 					object val = Convert.ChangeType( valueStr, type, CultureInfo.InvariantCulture );
 					// Version 1 documents stored lengths in millimetres; a ConvertLength property
 					// is scaled to metres, e.g. 250 becomes 0.25.
-					if( _documentVersion == 1 && _convert == PimConvert.ConvertLength )
+					if( _documentVersion == 1 && _convert.Value == PimConvert.ConvertLength )
 					{
 						if( type == typeof( Double ) )
 						{
@@ -708,12 +709,15 @@ namespace RobotStudio.API.Persistence
 								// later.
 								if( _mapRefDocs.ContainsKey( docId ) )
 								{
-									_failedObjectRefs.Add( new FailedObjectRef
+									lock( _lock )
 									{
-										Object = _mapIdToObject[Int32.Parse( parentIdAttribute.Value )],
-										Property = elem.Name.LocalName,
-										DocPath = _mapRefDocs[docId].Uri
-									} );
+										_failedObjectRefs.Add( new FailedObjectRef
+										{
+											Object = _mapIdToObject[Int32.Parse( parentIdAttribute.Value )],
+											Property = elem.Name.LocalName,
+											DocPath = _mapRefDocs[docId].Uri
+										} );
+									}
 								}
 							}
 							return null;
@@ -858,66 +862,71 @@ namespace RobotStudio.API.Persistence
 					return null;
 				}
 
-				// A stream id already seen returns the same object, so two properties that share a
-				// stream also share one instance.
-				if( _idToStreamObjForLoad.ContainsKey( streamId ) )
+				// The check, the creation and both maps are kept under one lock, because objects are
+				// parsed on several threads at once.
+				lock( _lock )
 				{
-					ApplicationLogger.LogError( "PimDocument.ReadPropertyElement(): Duplicate PIM id. Streamid = " + streamId );
-					return _idToStreamObjForLoad[streamId];
-				}
-
-				IStreamedObject streamedObj = CreateObject( type, false ) as IStreamedObject;
-				if( streamedObj != null )
-				{
-					if( _zipArchive != null )
+					// A stream id already seen returns the same object, so two properties that share a
+					// stream also share one instance.
+					if( _idToStreamObjForLoad.ContainsKey( streamId ) )
 					{
-						string entryName = GetStreamName( streamedObj, streamId );
-						var zipArchiveEntry = _zipArchive.GetEntry( entryName );
-						if( zipArchiveEntry != null )
+						ApplicationLogger.LogError( "PimDocument.ReadPropertyElement(): Duplicate PIM id. Streamid = " + streamId );
+						return _idToStreamObjForLoad[streamId];
+					}
+
+					IStreamedObject streamedObj = CreateObject( type, false ) as IStreamedObject;
+					if( streamedObj != null )
+					{
+						if( _zipArchive != null )
 						{
-							long streamSize = zipArchiveEntry.Length;
-							if( streamSize > 0 )
+							string entryName = GetStreamName( streamedObj, streamId );
+							var zipArchiveEntry = _zipArchive.GetEntry( entryName );
+							if( zipArchiveEntry != null )
 							{
-								double streamProgressDelta = CalcProgressDelta( zipArchiveEntry.CompressedLength );
-								// Add the object to the list, load later in another thread...
-								if( _numStreamLoadThreads > 0 )
+								long streamSize = zipArchiveEntry.Length;
+								if( streamSize > 0 )
 								{
-									lock( _lock )
+									double streamProgressDelta = CalcProgressDelta( zipArchiveEntry.CompressedLength );
+									// Add the object to the list, load later in another thread...
+									if( _numStreamLoadThreads > 0 )
 									{
-										_streamsToLoad.Add(
-											new PimStreamLoadInfo( zipArchiveEntry.FullName, streamedObj, pimTypeInfo.StreamPriority, zipArchiveEntry.CompressedLength ) );
+										lock( _lock )
+										{
+											_streamsToLoad.Add(
+												new PimStreamLoadInfo( zipArchiveEntry.FullName, streamedObj, pimTypeInfo.StreamPriority, zipArchiveEntry.CompressedLength ) );
+										}
+									}
+									else
+									{
+										using( var stream = zipArchiveEntry.Open() )
+										{
+											streamedObj.Load( this, stream, streamSize, _externalProgress, _curProgress, _curProgress + streamProgressDelta );
+										}
+										_curProgress += streamProgressDelta;
+										if( _externalProgress != null )
+										{
+											_externalProgress( _curProgress );
+										}
 									}
 								}
-								else
-								{
-									using( var stream = zipArchiveEntry.Open() )
-									{
-										streamedObj.Load( this, stream, streamSize, _externalProgress, _curProgress, _curProgress + streamProgressDelta );
-									}
-									_curProgress += streamProgressDelta;
-									if( _externalProgress != null )
-									{
-										_externalProgress( _curProgress );
-									}
-								}
+							}
+							else
+							{
+								// Couldn't find the stored file inside the archive
+								ApplicationLogger.LogError( "PIM: Could not load stream " + entryName );
 							}
 						}
 						else
 						{
-							// Couldn't find the stored file inside the archive
-							ApplicationLogger.LogError( "PIM: Could not load stream " + entryName );
+							LoadStorageStream( streamedObj, streamId, elem );
 						}
+						// Both maps are filled so that a later incremental save can find this stream's
+						// existing entry by object.
+						_idToStreamObjForLoad.Add( streamId, streamedObj );
+						_streamObjToId.Add( streamedObj, streamId );
 					}
-					else
-					{
-						LoadStorageStream( streamedObj, streamId, elem );
-					}
-					// Both maps are filled so that a later incremental save can find this stream's
-					// existing entry by object.
-					_idToStreamObjForLoad.Add( streamId, streamedObj );
-					_streamObjToId.Add( streamedObj, streamId );
+					return streamedObj;
 				}
-				return streamedObj;
 			}
 			else if( type.GetTypeInfo().IsEnum )
 			{
@@ -1281,6 +1290,13 @@ namespace RobotStudio.API.Persistence
 				}
 				throw;
 			}
+			catch
+			{
+				// Any other failure (wrong document type, parse error, GUID mismatch, missing
+				// reference) also releases the file, so it is not left locked.
+				_fileHandle.Close();
+				throw;
+			}
 			finally
 			{
 				if( suspendUndo )
@@ -1419,13 +1435,17 @@ namespace RobotStudio.API.Persistence
 				// The file must be closed before it can be moved; it is then reopened under the
 				// new name to keep the lock.
 				File.Move( _fileName, newFileName );
+				_fileName = newFileName;
 				var newStream = File.Open( newFileName, FileMode.Open, FileAccess.Write, FileShare.Read );
 				_fileHandle = newStream;
-				_fileName = newFileName;
 			}
 			catch( Exception e )
 			{
 				ApplicationLogger.LogException( e );
+				// The document takes its lock back on the file under the name it now has, and the
+				// caller learns that the rename failed.
+				_fileHandle = File.Open( _fileName, FileMode.Open, FileAccess.Write, FileShare.Read );
+				throw;
 			}
 		}
 
@@ -1547,7 +1567,9 @@ namespace RobotStudio.API.Persistence
 
 		public void SaveAs( string fileName, bool copy )
 		{
-			if( !copy && _fileHandle != null )
+			// A failed save takes back the lock on the document's own file.
+			bool releasedHandle = !copy && _fileHandle != null;
+			if( releasedHandle )
 			{
 				_fileHandle.Dispose();
 				_fileHandle = null;
@@ -1590,37 +1612,57 @@ namespace RobotStudio.API.Persistence
 				_forceFullSave = true;
 			}
 
-			using( ZipFile zipFile = _zipFile = new ZipFile() )
+			try
 			{
-				_zipFile.CodecBufferSize = 1048576;
-				_zipFile.CompressionLevel = (CompressionLevel)PimDocument.CompressionLevel;
-				_zipFile.UseZip64WhenSaving = Ionic.Zip.Zip64Option.AsNecessary;
-
-				//Add PIM xml entry
-				var stream = new MemoryStream();
-				var wr = new XmlTextWriter( stream, Encoding.UTF8 );
-				SaveXml( wr, _docType );
-				wr.Close();
-				_zipFile.AddEntry( "PIM.xml", stream.ToArray() );
-
-				//Save metadata
-				SaveMetaData();
-
-				if( ConfigurationManager.AppSettings["ParallelDeflate"] == "disabled" )
+				using( ZipFile zipFile = _zipFile = new ZipFile() )
 				{
-					_zipFile.ParallelDeflateThreshold = -1;
-				}
-				else if( _streamObjToId.Count < 5000 )
-				{
-					//Work around ZipFile bug: Disable multi threaded save if we have too few entries
-					//See bug desc. in PimDocument.Save for details
-					_zipFile.ParallelDeflateThreshold = 0;
-				}
+					_zipFile.CodecBufferSize = 1048576;
+					_zipFile.CompressionLevel = (CompressionLevel)PimDocument.CompressionLevel;
+					_zipFile.UseZip64WhenSaving = Ionic.Zip.Zip64Option.AsNecessary;
 
-				//Save it all as one zip file
-				fileHandle.SetLength( 0 );
-				_zipFile.Save( fileHandle );
-				fileHandle.Flush();
+					//Add PIM xml entry
+					var stream = new MemoryStream();
+					var wr = new XmlTextWriter( stream, Encoding.UTF8 );
+					SaveXml( wr, _docType );
+					wr.Close();
+					_zipFile.AddEntry( "PIM.xml", stream.ToArray() );
+
+					//Save metadata
+					SaveMetaData();
+
+					if( ConfigurationManager.AppSettings["ParallelDeflate"] == "disabled" )
+					{
+						_zipFile.ParallelDeflateThreshold = -1;
+					}
+					else if( _streamObjToId.Count < 5000 )
+					{
+						//Work around ZipFile bug: Disable multi threaded save if we have too few entries
+						//See bug desc. in PimDocument.Save for details
+						_zipFile.ParallelDeflateThreshold = 0;
+					}
+
+					//Save it all as one zip file
+					fileHandle.SetLength( 0 );
+					_zipFile.Save( fileHandle );
+					fileHandle.Flush();
+				}
+			}
+			catch
+			{
+				// The new file is released and the document is left as it was: its old name, no save
+				// in progress, and its lock on its own file. The stream ids were dropped above, so the
+				// next Save is a full one.
+				fileHandle.Dispose();
+				_zipFile = null;
+				_fileName = oldName;
+				IsSavingCopy = false;
+				_saveMode = PimSaveMode.None;
+				_forceFullSave = true;
+				if( releasedHandle )
+				{
+					_fileHandle = File.Open( oldName, FileMode.Open, FileAccess.Write, FileShare.Read );
+				}
+				throw;
 			}
 			_zipFile = null;
 
@@ -2559,6 +2601,8 @@ namespace RobotStudio.API.Persistence
 						//Wait a bit
 						await Task.Delay( 10 );
 					}
+					// A stream that failed to load on a worker fails the whole load here.
+					await streamLoadTask;
 				}
 			}
 			
@@ -2590,7 +2634,7 @@ namespace RobotStudio.API.Persistence
 		private bool _forceFullSave; // Set to true to force a full save
 
 		//Progress tracking
-		private PimConvert _convert;
+		private ThreadLocal<PimConvert> _convert = new ThreadLocal<PimConvert>();
 		private PimProgress _parallelProgress;
 		private ProgressNotification _externalProgress;
 		private double _progressStart;

@@ -117,12 +117,16 @@ namespace RobotStudio.API.Persistence
                 return fileName;
             }
 
-            // else iterative mode: try relative path first
-            relFileName = Path.GetFullPath(Path.Combine(parentPath, relFileName));
-
-            if (File.Exists(relFileName))
+            // else iterative mode: try relative path first; without a folder or a relative path
+            // the search goes on with the absolute path
+            if (parentPath != null && relFileName != null)
             {
-                return relFileName;
+                relFileName = Path.GetFullPath(Path.Combine(parentPath, relFileName));
+
+                if (File.Exists(relFileName))
+                {
+                    return relFileName;
+                }
             }
 
             // no relative path - try absolute path if we're in preferRelative mode
@@ -145,7 +149,7 @@ namespace RobotStudio.API.Persistence
                 }
             }
 
-            if (docType == "ComponentLibrary")
+            if (docType == "ComponentLibrary" && parentPath != null)
             {
                 var fileWithSameName = Path.Combine(parentPath, Path.GetFileName(fileName));
                 if (File.Exists(fileWithSameName))

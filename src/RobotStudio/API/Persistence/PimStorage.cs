@@ -52,33 +52,39 @@ namespace RobotStudio.API.Persistence
             _storage.EnumElements(0, IntPtr.Zero, 0, out enumStorage);
             var statstgArr = new System.Runtime.InteropServices.ComTypes.STATSTG[1];
             uint fetched;
-            while (enumStorage.Next(1, statstgArr, out fetched) == 0)
+            try
             {
-                var name = statstgArr[0].pwcsName;
-                int id = 0;
-                // Numerically named streams hold object data; their sizes are summed together with
-                // PIM.xml to give the total bytes to read.
-                if (Int32.TryParse(statstgArr[0].pwcsName, out id))
+                while (enumStorage.Next(1, statstgArr, out fetched) == 0)
                 {
-                    var streamLen = statstgArr[0].cbSize;
-                    _totalStreamSize += streamLen;
-                }
-                else if (name == "PIM.xml")
-                {
-                    _pimStreamSize = statstgArr[0].cbSize;
-                    _totalStreamSize += _pimStreamSize;
-                }
-                else if (name == "PimAutoSave")
-                {
-                    var grfModeSubstg = PI_STG_READ_SUBSTG;
-                    // Sub-storages require exclusive share mode under COM structured storage,
-                    // hence the different flags.
-                    _storage.OpenStorage("PimAutoSave", null, grfModeSubstg, IntPtr.Zero, 0, out _autoSaveStorage);
+                    var name = statstgArr[0].pwcsName;
+                    int id = 0;
+                    // Numerically named streams hold object data; their sizes are summed together with
+                    // PIM.xml to give the total bytes to read.
+                    if (Int32.TryParse(statstgArr[0].pwcsName, out id))
+                    {
+                        var streamLen = statstgArr[0].cbSize;
+                        _totalStreamSize += streamLen;
+                    }
+                    else if (name == "PIM.xml")
+                    {
+                        _pimStreamSize = statstgArr[0].cbSize;
+                        _totalStreamSize += _pimStreamSize;
+                    }
+                    else if (name == "PimAutoSave")
+                    {
+                        var grfModeSubstg = PI_STG_READ_SUBSTG;
+                        // Sub-storages require exclusive share mode under COM structured storage,
+                        // hence the different flags.
+                        _storage.OpenStorage("PimAutoSave", null, grfModeSubstg, IntPtr.Zero, 0, out _autoSaveStorage);
+                    }
                 }
             }
-
-            // The enumerator is released at once; the storages are released in Dispose.
-            Marshal.FinalReleaseComObject(enumStorage);
+            finally
+            {
+                // The enumerator is released at once, even when a step above throws; the storages
+                // are released in Dispose.
+                Marshal.FinalReleaseComObject(enumStorage);
+            }
         }
 
         public PimStream OpenSubStream(string streamName)
