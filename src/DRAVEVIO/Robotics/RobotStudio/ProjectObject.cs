@@ -94,7 +94,7 @@ namespace DRAVEVIO.Robotics.RobotStudio
         private bool _isDead;
         #endregion
 
-        #region Constructor & singinit
+        #region Constructor & initialization
 
         /// <summary>The constructor to create an initialized <see cref="ProjectObject"/> object.</summary>
         protected ProjectObject()

@@ -151,13 +151,13 @@ namespace RobotStudio.API.Internal
       string[] fileNames = Directory.GetFiles(_logDir, "*.rslog");
       // Age is taken from the creation time, so a log is deleted 21 days after its session
       // started, whether or not it was uploaded.
-      DateTime treshold = DateTime.Now.AddDays(-21);
+      DateTime threshold = DateTime.Now.AddDays(-21);
       foreach (string fileName in fileNames)
       {
         // Delete all logs older than a certain date.
         try
         {
-          if (File.GetCreationTime(fileName) < treshold)
+          if (File.GetCreationTime(fileName) < threshold)
             File.Delete(fileName);
         }
         catch
@@ -581,9 +581,9 @@ namespace RobotStudio.API.Internal
     private static void UploadFile(string url, string fileName)
     {
       var request = WebRequest.Create(url) as HttpWebRequest;
-      var proxyAddress = WebRequest.GetSystemWebProxy();
-      proxyAddress.Credentials = CredentialCache.DefaultCredentials;
-      request.Proxy = proxyAddress;
+      var proxy = WebRequest.GetSystemWebProxy();
+      proxy.Credentials = CredentialCache.DefaultCredentials;
+      request.Proxy = proxy;
       request.Method = "POST";
       request.ContentType = "text/raw;";
 

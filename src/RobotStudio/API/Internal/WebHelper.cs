@@ -96,11 +96,11 @@ namespace RobotStudio.API.Internal
     public static WebRequest CreateWebRequest(string url)
     {
       var request = WebRequest.Create(url);
-      var proxyAddress = WebRequest.GetSystemWebProxy();
+      var proxy = WebRequest.GetSystemWebProxy();
       // The system proxy is given the logged-on user's credentials, so authenticating corporate
       // proxies can be passed.
-      proxyAddress.Credentials = CredentialCache.DefaultCredentials;
-      request.Proxy = proxyAddress;
+      proxy.Credentials = CredentialCache.DefaultCredentials;
+      request.Proxy = proxy;
       var httpRequest = request as HttpWebRequest;
       if (httpRequest != null)
       {

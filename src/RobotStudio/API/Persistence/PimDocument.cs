@@ -1396,8 +1396,8 @@ namespace RobotStudio.API.Persistence
 
 		private void LoadStorageStream( IStreamedObject streamedObj, string streamId, XElement elem )
 		{
-			PimStream threadStream = _comStorage.OpenSubStream( streamId.ToString() );
-			double streamProgressDelta = CalcProgressDelta( threadStream.Length );
+			PimStream storageStream = _comStorage.OpenSubStream( streamId.ToString() );
+			double streamProgressDelta = CalcProgressDelta( storageStream.Length );
 
 			var compAttr = elem.Attribute( "Compression" );
 			if( compAttr != null && compAttr.Value == "Deflate" )
@@ -1405,16 +1405,16 @@ namespace RobotStudio.API.Persistence
 				long origSize = Int64.Parse( elem.Attribute( "Size" ).Value );
 				//Read dummy zip header
 				byte[] tmp = new byte[2];
-				threadStream.Read( tmp, 0, 2 );
-				DeflateStream dStream = new DeflateStream( threadStream, CompressionMode.Decompress, false );
+				storageStream.Read( tmp, 0, 2 );
+				DeflateStream dStream = new DeflateStream( storageStream, CompressionMode.Decompress, false );
 				streamedObj.Load( this, dStream, origSize, _externalProgress, _curProgress, _curProgress + streamProgressDelta );
 			}
 			else
 			{
-				streamedObj.Load( this, threadStream, threadStream.Length, _externalProgress, _curProgress, _curProgress + streamProgressDelta );
+				streamedObj.Load( this, storageStream, storageStream.Length, _externalProgress, _curProgress, _curProgress + streamProgressDelta );
 			}
 			_curProgress += streamProgressDelta;
-			threadStream.Dispose();
+			storageStream.Dispose();
 		}
 
 		public void Rename( string newFileName )
@@ -1851,7 +1851,7 @@ namespace RobotStudio.API.Persistence
 			// Reference document ids are handed out lazily by GetRefDocId while objects are
 			// written, so the ReferencedDocuments section must be written after the Objects
 			// section.
-			_mapRefDocdIds = new Dictionary<PimDocument, int>();
+			_mapRefDocIds = new Dictionary<PimDocument, int>();
 			// Passing true gives every persistent object without an id a new id from _nextId, so
 			// the NextUnusedID written below already covers them.
 			_mapIdToObject = GetIdToObjectTable( true );
@@ -1920,7 +1920,7 @@ namespace RobotStudio.API.Persistence
 
 			wr.WriteStartElement( "ReferencedDocuments" );
 			//Loop over all registered referenced documents (potentially nested)
-			foreach( KeyValuePair<PimDocument, int> refDoc in _mapRefDocdIds )
+			foreach( KeyValuePair<PimDocument, int> refDoc in _mapRefDocIds )
 			{
 				string directory = Path.GetDirectoryName( _fileName );
 				// OverrideRelativeLocation, when set, takes precedence over a relative path
@@ -1943,7 +1943,7 @@ namespace RobotStudio.API.Persistence
 			wr.WriteEndDocument();
 
 			_mapIdToObject = null;
-			_mapRefDocdIds = null;
+			_mapRefDocIds = null;
 		}
 
 		// Write the object in Xml
@@ -2147,18 +2147,18 @@ namespace RobotStudio.API.Persistence
 					{
 						if( elemName == "Element" )
 						{
-							string persistenTypename = info.PersistentName;
-							if( string.IsNullOrEmpty( persistenTypename ) )
+							string persistentTypeName = info.PersistentName;
+							if( string.IsNullOrEmpty( persistentTypeName ) )
 							{
-								var persisitentInfo = PimTypeInfo.FromType( info.PimType );
-								if( persisitentInfo != null )
+								var persistentInfo = PimTypeInfo.FromType( info.PimType );
+								if( persistentInfo != null )
 								{
-									persistenTypename = persisitentInfo.PersistentName;
+									persistentTypeName = persistentInfo.PersistentName;
 								}
 							}
-							if( persistenTypename != null )
+							if( persistentTypeName != null )
 							{
-								wr.WriteAttributeString( "type", persistenTypename );
+								wr.WriteAttributeString( "type", persistentTypeName );
 							}
 						}
 						WriteObjectAttributes( wr, type, value );
@@ -2410,7 +2410,7 @@ namespace RobotStudio.API.Persistence
 		}
 
 		/// <summary>
-		/// Returns the document-local id of the referenced document, adding it to _mapRefDocdIds
+		/// Returns the document-local id of the referenced document, adding it to _mapRefDocIds
 		/// when first seen; -1 means no external reference can be written.
 		/// </summary>
 		private int GetRefDocId( ProjectObject po )
@@ -2435,11 +2435,11 @@ namespace RobotStudio.API.Persistence
 			else
 			{
 				int id = -1;
-				if( !_mapRefDocdIds.TryGetValue( doc, out id ) )
+				if( !_mapRefDocIds.TryGetValue( doc, out id ) )
 				{
 					id = _nextRefDocId;
 					_nextRefDocId++;
-					_mapRefDocdIds.Add( doc, id );
+					_mapRefDocIds.Add( doc, id );
 				}
 				return id;
 			}
@@ -2667,7 +2667,7 @@ namespace RobotStudio.API.Persistence
 		private PimStorage _comStorage;
 		private ZipFile _zipFile;
 
-		private Dictionary<PimDocument, Int32> _mapRefDocdIds;
+		private Dictionary<PimDocument, Int32> _mapRefDocIds;
 		private HashSet<IStreamedObject> _touchedStreams;
 		private bool _clearStreamDirtyFlags;
 		private bool _hasAutoSaveData;
