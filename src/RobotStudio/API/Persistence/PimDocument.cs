@@ -135,10 +135,6 @@ namespace RobotStudio.API.Persistence
 				}
 				if( obj.PimId != -1 )
 				{
-					if( map.ContainsKey( obj.PimId ) )
-					{
-						object test = map[obj.PimId];
-					}
 					// Dictionary.Add throws on a duplicate id, so two objects sharing a PimId stop
 					// the walk.
 					map.Add( obj.PimId, obj );
@@ -184,7 +180,7 @@ namespace RobotStudio.API.Persistence
 				var pimEntry = _zipArchive.GetEntry( "PIM.xml" );
 				using( var pimStream = pimEntry.Open() ) //This handles all the threads and task internally
 				{
-					var idToProjectObject = await LoadXmlAsync( pimStream, docType, pimEntry.CompressedLength, fileSize, requiredGuid );
+					await LoadXmlAsync( pimStream, docType, pimEntry.CompressedLength, fileSize, requiredGuid );
 				}
 
 				CheckCancellation();
@@ -781,7 +777,7 @@ namespace RobotStudio.API.Persistence
 				ReadObjectData( ns, elem, recordObj );
 				if( pimTypeInfo.PimType != null )
 				{
-					return pimTypeInfo.PimType.GetTypeInfo().DeclaredMethods.Where( m => m.Name == "op_Implicit" && m.ReturnType == pimTypeInfo.Type ).Single().Invoke( null, new[] { recordObj } ); ;
+					return pimTypeInfo.PimType.GetTypeInfo().DeclaredMethods.Where( m => m.Name == "op_Implicit" && m.ReturnType == pimTypeInfo.Type ).Single().Invoke( null, new[] { recordObj } );
 				}
 				return recordObj;
 			}
@@ -1396,7 +1392,7 @@ namespace RobotStudio.API.Persistence
 
 		private void LoadStorageStream( IStreamedObject streamedObj, string streamId, XElement elem )
 		{
-			PimStream storageStream = _comStorage.OpenSubStream( streamId.ToString() );
+			PimStream storageStream = _comStorage.OpenSubStream( streamId );
 			double streamProgressDelta = CalcProgressDelta( storageStream.Length );
 
 			var compAttr = elem.Attribute( "Compression" );
@@ -1436,8 +1432,7 @@ namespace RobotStudio.API.Persistence
 				// new name to keep the lock.
 				File.Move( _fileName, newFileName );
 				_fileName = newFileName;
-				var newStream = File.Open( newFileName, FileMode.Open, FileAccess.Write, FileShare.Read );
-				_fileHandle = newStream;
+				_fileHandle = File.Open( newFileName, FileMode.Open, FileAccess.Write, FileShare.Read );
 			}
 			catch( Exception e )
 			{
@@ -2329,7 +2324,7 @@ namespace RobotStudio.API.Persistence
 
 				using( PimStream pimStream = _comStorage.OpenSubStream( "PIM.xml" ) )
 				{
-					var idToProjectObject = await LoadXmlAsync( pimStream, docType, pimStream.Length, _totalSize, requiredGuid );
+					await LoadXmlAsync( pimStream, docType, pimStream.Length, _totalSize, requiredGuid );
 				}
 
 				if( _rootObject != null )

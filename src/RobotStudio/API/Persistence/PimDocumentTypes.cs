@@ -18,7 +18,7 @@ namespace RobotStudio.API.Persistence
         public int HighestId;
     };
 
-    class FailedObjectRef { public DRAVEVIO.Robotics.RobotStudio.ProjectObject Object; public string Property; public string DocPath; }
+    class FailedObjectRef { public ProjectObject Object; public string Property; public string DocPath; }
 
     /// <summary>
     /// Thrown when a document guid is not valid.

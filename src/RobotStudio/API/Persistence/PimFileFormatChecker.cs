@@ -26,7 +26,7 @@ namespace RobotStudio.API.Persistence
                 int byte1 = fs.ReadByte();
 
                 // "PK" is the zip local file header signature.
-                if (byte0 == (int)'P' && byte1 == (int)'K')
+                if (byte0 == 'P' && byte1 == 'K')
                     return PimFileFormat.Zip;
                 else if (byte0 == 0xD0 && byte1 == 0xCF) // this is the "magic number" for OLE files
                     return PimFileFormat.StructuredStorage;

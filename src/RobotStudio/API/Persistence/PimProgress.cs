@@ -8,7 +8,7 @@ namespace RobotStudio.API.Persistence
     /// </summary>
     class PimProgress
     {
-        private DRAVEVIO.Robotics.RobotStudio.ProgressNotification _externalProgress;
+        private ProgressNotification _externalProgress;
         double _curProgress;
         object _lock = new object();
 

@@ -223,7 +223,7 @@ namespace RobotStudio.API.Persistence
 
         public static void RegisterType(Type t)
         {
-            RegisterType(System.Reflection.IntrospectionExtensions.GetTypeInfo(t));
+            RegisterType(t.GetTypeInfo());
         }
 
         public static void RegisterType(System.Reflection.TypeInfo ti)
