@@ -19,18 +19,18 @@ namespace RobotStudio.API.Internal
         {
             using (var c = new Control())
             {
-                using (var e = c.CreateGraphics())
+                using (var graphics = c.CreateGraphics())
                 {
-                    DpiSupport.Factor = e.DpiX / 96f;
+                    Factor = graphics.DpiX / 96f;
                 }
             }
 
-            DpiSupport._smallImageSize = new Size(0x10, 0x10);
+            _smallImageSize = new Size(16, 16);
             // Small images stay 16x16 up to 130% scaling; at 150% (factor 1.5) they become 24x24.
-            if (DpiSupport.Factor > 1.3f)
+            if (Factor > 1.3f)
             {
-                _smallImageSize.Width = (int)(0x10 * DpiSupport.Factor);
-                _smallImageSize.Height = (int)(0x10 * DpiSupport.Factor);
+                _smallImageSize.Width = (int)(16 * Factor);
+                _smallImageSize.Height = (int)(16 * Factor);
             }
         }
         /// <summary>
@@ -39,17 +39,17 @@ namespace RobotStudio.API.Internal
         /// </summary>
         public static int Adjust(int val, float offset = 0f)
         {
-            return (int)((val * (offset + DpiSupport.Factor)) / (offset + 1f));
+            return (int)((val * (offset + Factor)) / (offset + 1f));
         }
 
         public static Point Adjust(Point pt)
         {
-            return new Point((int)(pt.X * DpiSupport.Factor), (int)(pt.Y * DpiSupport.Factor));
+            return new Point((int)(pt.X * Factor), (int)(pt.Y * Factor));
         }
 
         public static Padding Adjust(Padding p)
         {
-            return new Padding(Adjust(p.Left, 0f), Adjust(p.Top, 0f), Adjust(p.Right, 0f), Adjust(p.Bottom, 0f));
+            return new Padding(Adjust(p.Left), Adjust(p.Top), Adjust(p.Right), Adjust(p.Bottom));
         }
 
         /// <summary>
