@@ -119,7 +119,7 @@ namespace RobotStudio.API.Tests
         protected override void WriteItem(Stream stream, double item)
         {
             ItemsWritten++;
-            stream.Write(BitConverter.GetBytes(item), 0, 8);
+            stream.Write(BitConverter.GetBytes(item), 0, ItemSize);
         }
     }
 

@@ -271,7 +271,7 @@ namespace DRAVEVIO.Robotics.RobotStudio
 
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            return ((IEnumerable<object>)_selection).GetEnumerator();
+            return _selection.GetEnumerator();
         }
 
         #region Private fields
